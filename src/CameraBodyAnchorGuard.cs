@@ -612,6 +612,35 @@ namespace CCTVBodyAnchorFix
         }
 
         /// <summary>
+        /// Reads a static field, then a static property, of that name at any visibility. A missing
+        /// member, a value of another type or a reflection exception returns null.
+        /// </summary>
+        private static T StaticInstance<T>(string name) where T : class
+        {
+            BindingFlags flags = BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
+
+            try
+            {
+                FieldInfo field = typeof(T).GetField(name, flags);
+                if (field != null)
+                {
+                    return field.GetValue(null) as T;
+                }
+
+                PropertyInfo property = typeof(T).GetProperty(name, flags);
+                if (property != null)
+                {
+                    return property.GetValue(null, null) as T;
+                }
+            }
+            catch
+            {
+            }
+
+            return null;
+        }
+
+        /// <summary>
         /// Unforced messages are limited to one per five seconds. Forced ones always pass, but they
         /// also restart that interval.
         /// </summary>
