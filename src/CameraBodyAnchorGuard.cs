@@ -29,10 +29,9 @@ namespace CCTVBodyAnchorFix
         private const float VerticalToleranceMeters = 0.15f;
         private const float UnlearnedCrouchToleranceMeters = 0.8f;
         /// <summary>
-        /// The camera's own position is reset past 0.02 m from its learned pivot. Container and
-        /// camera rotations are reset past 2 degrees.
+        /// Container and camera rotations are reset past 2 degrees. The camera's own position is
+        /// reset past Maximum Camera Offset from its learned pivot (see Restore).
         /// </summary>
-        private const float CameraToleranceMeters = 0.02f;
         private const float RotationToleranceDegrees = 2f;
         /// <summary>
         /// Once the correction window has closed, a restore only happens while the container sits
@@ -232,8 +231,9 @@ namespace CCTVBodyAnchorFix
                 Learn(player, container, camera);
             }
 
-            // Without a finished session or any learned pose there is nothing to restore to.
-            if (!_sessionSeen || (!_stand.Valid && !_crouch.Valid))
+            // Without a finished session there is nothing to restore. Without a learned pose,
+            // Restore warns once instead.
+            if (!_sessionSeen)
             {
                 return;
             }
@@ -406,7 +406,7 @@ namespace CCTVBodyAnchorFix
                 Vector3 foundCamera = container.InverseTransformPoint(cameraTransform.position);
                 Vector3 wantedCamera = pose.CameraLocalPosition;
                 float cameraOffset = (foundCamera - wantedCamera).magnitude;
-                if (cameraOffset > CameraToleranceMeters)
+                if (cameraOffset > Mathf.Clamp(Plugin.SnapDistanceMeters.Value, 0.005f, 0.5f))
                 {
                     cameraTransform.localPosition = pose.CameraLocalPosition;
                     fixedSummary += "camera " + cameraOffset.ToString("0.00") + " m off its pivot; ";
