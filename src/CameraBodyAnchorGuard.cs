@@ -195,6 +195,11 @@ namespace CCTVBodyAnchorFix
                     _exitFlagSince = -1f;
                 }
             }
+            else
+            {
+                // An exit that cleared while the session went on is not timed on from its start.
+                _exitFlagSince = -1f;
+            }
 
             // Moved forward on every active frame, so no correction can start while a session is
             // running.

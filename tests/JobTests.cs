@@ -176,6 +176,11 @@ namespace CCTVBodyAnchorFix.Tests
             Rig rig = Load();
             Program.Play(1f);
             Program.Visit(rig, stall: true);
+            // An exit cancelled back to focus does not count towards a later one.
+            Program.Play(1f);
+            MonitorFocus.Enter(rig.Container, rig.Camera, Rig.StationPosition, Rig.StationRotation);
+            Program.Play(5f);
+            MonitorFocus.Exit(stall: true, leaveParked: true);
             Program.Play(3.8f);
             Assert.Equal(0, Count("Focus exit forced"));
 

@@ -47,10 +47,17 @@ namespace ZENRIRIXCompany.ShipSystems.Surveillance
 
         /// <summary>
         /// Moves the container to the station pose (the camera follows as its child) and starts
-        /// the hold that keeps it there; the entry settle comes first, then focus.
+        /// the hold that keeps it there; the entry settle comes first, then focus. Called during an
+        /// exit, it cancels the exit and the session goes back to focus.
         /// </summary>
         public static void Enter(Transform container, Transform camera, Vector3 stationPosition, Quaternion stationRotation)
         {
+            if (_exiting)
+            {
+                _exiting = false;
+                return;
+            }
+
             _container = container;
             _camera = camera;
             _homePosition = container.localPosition;
