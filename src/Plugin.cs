@@ -11,7 +11,7 @@ using UnityEngine;
 namespace CCTVBodyAnchorFix
 {
     [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
-    [BepInDependency("com.zenririx.company.lethalcctv", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(LethalCctvGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public sealed class Plugin : BaseUnityPlugin
     {
         public const string PluginGuid = "com.cctvbodyanchorfix.lethalcompany";
