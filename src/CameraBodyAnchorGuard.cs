@@ -476,8 +476,8 @@ namespace CCTVBodyAnchorFix
 
             // Age is counted from the session end. With a 2 s limit and a 100 s end, a hold found
             // at 101.5 s is left alone and is stopped at the first scan at or after 102 s.
-            float heldFor = _sessionEndedAt > 0f ? _sessionEndedAt : now;
-            if (now - heldFor < maximumAge)
+            float heldSince = _sessionEndedAt > 0f ? _sessionEndedAt : now;
+            if (now - heldSince < maximumAge)
             {
                 return;
             }
