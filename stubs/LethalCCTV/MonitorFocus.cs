@@ -63,7 +63,6 @@ namespace ZENRIRIXCompany.ShipSystems.Surveillance
             _homePosition = container.localPosition;
             _homeRotation = container.localRotation;
             _active = true;
-            _exiting = false;
             _enteredAt = Time.unscaledTime;
             container.localPosition = stationPosition;
             container.localRotation = stationRotation;
